@@ -241,7 +241,7 @@ class HostForm : Form {
         }
         return;
       case WM_COPYDATA:
-        string arrive = Native.ReadText(m.LParam, Tag);
+        string arrive = Native.ReadText(m.LParam, Host.Tag);
         // Result 1 tells SendText the URL was accepted.
         if (arrive != null) { Arrive(arrive); m.Result = new IntPtr(1); return; }
         break;
