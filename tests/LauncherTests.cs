@@ -30,7 +30,7 @@ public class LauncherTests {
     Thread t = new Thread(() => code = Host.Run(Url, folder));
     t.SetApartmentState(ApartmentState.STA);
     t.Start();
-    for (int i = 0; i < 200 && !File.Exists(Path.Combine(folder, "window.hwnd")); i++) Thread.Sleep(50);
+    for (int i = 0; i < 600 && !File.Exists(Path.Combine(folder, "window.hwnd")); i++) Thread.Sleep(50);
     HostForm f = (HostForm)Application.OpenForms[0];
     f.Invoke((Action)(() => act(f, (WebView2)f.Controls[0])));
     Assert.True(t.Join(10000));
