@@ -15,13 +15,10 @@ static class Launcher {
     // answering.
     if (args.Length >= 2 && args[0] == "--tray" && int.TryParse(args[1], out tray)) return Tray(tray);
 
-    int c;
-    if (args.Length >= 3 && args[0] == "--window")
-    {
+    if (args.Length >= 3 && args[0] == "--window") {
       // Any failure while hosting, including a missing WebView2 runtime, is reported with the same
       // exit code as a missing runtime.
-      try { c = Host.Run(args[1], args[2]); } catch (Exception) { c = Host.NoWebView; }
-      return c;
+      try { return Host.Run(args[1], args[2]); } catch (Exception) { return Host.NoWebView; }
     }
 
     // -1 lets any process take the foreground, so a window the server opens later can come to the
