@@ -119,7 +119,7 @@ static class Launcher {
         r.ContentLength = b.Length;
         using (Stream s = r.GetRequestStream()) s.Write(b, 0, b.Length);
       }
-      using (var resp = (HttpWebResponse)r.GetResponse())
+      using (var resp = r.GetResponse())
       using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
         return sr.ReadToEnd();
     } catch { return null; }
