@@ -241,9 +241,9 @@ class HostForm : Form {
         }
         return;
       case WM_COPYDATA:
-        string arrive = Native.ReadText(m.LParam, Host.Tag);
+        string next = Native.ReadText(m.LParam, Host.Tag);
         // Result 1 tells SendText the URL was accepted.
-        if (arrive != null) { Arrive(arrive); m.Result = new IntPtr(1); return; }
+        if (next != null) { Arrive(next); m.Result = new IntPtr(1); return; }
         break;
       case WM_DPICHANGED:
         dpi = (int)((m.WParam.ToInt64() >> 16) & 0xFFFF);

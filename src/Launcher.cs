@@ -84,9 +84,9 @@ static class Launcher {
         const string key = "\"notice\":\"";
         int k = json.IndexOf(key);
         if (k >= 0) {
-          int e2 = json.IndexOf('"', k + key.Length);
-          if (e2 > k + key.Length)
-            icon.ShowBalloonTip(6000, "MCP for Tally", json.Substring(k + key.Length, e2 - k - key.Length), ToolTipIcon.Info);
+          int end = json.IndexOf('"', k + key.Length);
+          if (end > k + key.Length)
+            icon.ShowBalloonTip(6000, "MCP for Tally", json.Substring(k + key.Length, end - k - key.Length), ToolTipIcon.Info);
         }
       };
       timer.Start();
