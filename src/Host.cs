@@ -102,10 +102,10 @@ class HostForm : Form {
   string BoundsFile { get { return Path.Combine(folder, "window.txt"); } }
   string HwndFile { get { return Path.Combine(folder, "window.hwnd"); } }
 
+  int Px(int v) { return v * dpi / 96; }
   /// <summary>
   /// Band is the resize strip kept above the page at the top edge when not maximized.
   /// </summary>
-  int Px(int v) { return v * dpi / 96; }
   int Band { get { return Px(4); } }
   bool Max { get { return WindowState == FormWindowState.Maximized; } }
 
