@@ -2,9 +2,12 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 
 static class Host {
   public const int NoWebView = 3;
@@ -77,8 +80,7 @@ class HostForm : Form {
   static readonly Color Rail = Color.FromArgb(236, 238, 241);
 
   readonly string url, folder;
-  readonly Microsoft.Web.WebView2.WinForms.WebView2 web =
-    new Microsoft.Web.WebView2.WinForms.WebView2();
+  readonly WebView2 web = new WebView2();
   string origin;
   int dpi = 96;
   public bool Failed;
@@ -180,7 +182,7 @@ class HostForm : Form {
 
   static void Outside(string u) {
     // Only web and mail links go to the shell, never files or other schemes.
-    if (u == null || !System.Text.RegularExpressions.Regex.IsMatch(u, "^(https?:|mailto:)", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return;
+    if (u == null || !Regex.IsMatch(u, "^(https?:|mailto:)", RegexOptions.IgnoreCase)) return;
     try { Process.Start(u); } catch (Exception) { }
   }
 
@@ -213,14 +215,14 @@ class HostForm : Form {
     switch (m.Msg) {
       case WM_NCCALCSIZE:
         if (m.WParam != IntPtr.Zero) {
-          Native.NCCALCSIZE_PARAMS ps = (Native.NCCALCSIZE_PARAMS)System.Runtime.InteropServices.Marshal.PtrToStructure(m.LParam, typeof(Native.NCCALCSIZE_PARAMS));
+          Native.NCCALCSIZE_PARAMS ps = (Native.NCCALCSIZE_PARAMS)Marshal.PtrToStructure(m.LParam, typeof(Native.NCCALCSIZE_PARAMS));
           int top = ps.rgrc0.Top, left = ps.rgrc0.Left;
           base.WndProc(ref m);
-          ps = (Native.NCCALCSIZE_PARAMS)System.Runtime.InteropServices.Marshal.PtrToStructure(m.LParam, typeof(Native.NCCALCSIZE_PARAMS));
+          ps = (Native.NCCALCSIZE_PARAMS)Marshal.PtrToStructure(m.LParam, typeof(Native.NCCALCSIZE_PARAMS));
           // Keeps the original top so the system caption is hidden; when maximized, the top moves
           // down by the side frame width, which Windows extends beyond the screen.
           ps.rgrc0.Top = top + (Native.IsZoomed(Handle) ? ps.rgrc0.Left - left : 0);
-          System.Runtime.InteropServices.Marshal.StructureToPtr(ps, m.LParam, false);
+          Marshal.StructureToPtr(ps, m.LParam, false);
           m.Result = IntPtr.Zero;
           return;
         }
@@ -247,7 +249,7 @@ class HostForm : Form {
         break;
       case WM_DPICHANGED:
         dpi = (int)((m.WParam.ToInt64() >> 16) & 0xFFFF);
-        Native.RECT s = (Native.RECT)System.Runtime.InteropServices.Marshal.PtrToStructure(m.LParam, typeof(Native.RECT));
+        Native.RECT s = (Native.RECT)Marshal.PtrToStructure(m.LParam, typeof(Native.RECT));
         // 0x14 is SWP_NOZORDER | SWP_NOACTIVATE; the suggested rectangle comes from Windows in
         // lParam.
         Native.SetWindowPos(Handle, IntPtr.Zero, s.Left, s.Top, s.Right - s.Left, s.Bottom - s.Top, 0x14);
@@ -291,7 +293,7 @@ class HostForm : Form {
     if (o != origin) { origin = o; web.CoreWebView2.Navigate(next); return; }
     // The pattern admits only short lowercase hashes, so the text cannot break out of the script
     // string.
-    if (System.Text.RegularExpressions.Regex.IsMatch(u.Fragment, "^#[a-z-]{1,20}$"))
+    if (Regex.IsMatch(u.Fragment, "^#[a-z-]{1,20}$"))
       web.CoreWebView2.ExecuteScriptAsync("location.hash='" + u.Fragment + "'");
   }
 }
